@@ -30,7 +30,7 @@ class DealsController
         List<Deals> deals = new();
         try
         {
-            string json = wc.DownloadString("https://signals.example/robots/robotdealsall?str=" + str + "&token=" + Main.Token);
+            string json = wc.DownloadString(Main.SignalsUrl + "/robots/robotdealsall?str=" + str + "&token=" + Main.Token);
             deals = JsonConvert.DeserializeObject<List<Deals>>(json);
             ProcessingDeals[str] = true;
             AdminDeals[str] = deals;
@@ -134,7 +134,7 @@ class DealsController
         try
         {
             using WebClient wc = new();
-            string json = wc.DownloadString("https://signals.example/robots/stocks?type=" + type);
+            string json = wc.DownloadString(Main.SignalsUrl + "/robots/stocks?type=" + type);
             return JsonConvert.DeserializeObject<List<Stocks>>(json);
         }
         catch (Exception exc)
@@ -358,7 +358,7 @@ class DealsController
             decimal volume = Math.Abs(decimal.Round((decimal)profit_size, 0));
             Stocks stock = VELBELIOSettings.MoexListCheck.Find(x => x.code == deal.code);
             if (stock == null || !stock.check) return deal;
-            if (await Main.quik.Deal(deal, str, (int)volume) != null)
+            if (await Main.quik.Deal(deal, broker, (int)volume) != null)
             {
                 Main.Logs = "Addition: " + deal.code;
                 VELBELIODeals[str].Where(x => x.id == deal.id).ToList().ForEach(s =>
@@ -374,7 +374,7 @@ class DealsController
             decimal volume = Math.Abs(decimal.Round((decimal)profit_size, 0));
             Stocks stock = VELBELIOSettings.FuturesListCheck.Find(x => x.code == deal.code);
             if (stock == null || !stock.check) return deal;
-            if (await Main.quik.Deal(deal, str, (int)volume) != null)
+            if (await Main.quik.Deal(deal, broker, (int)volume) != null)
             {
                 Main.Logs = "Addition: " + deal.code;
                 VELBELIODeals[str].Where(x => x.id == deal.id).ToList().ForEach(s =>
@@ -414,7 +414,7 @@ class DealsController
             decimal volume = Math.Abs(decimal.Round((decimal)profit_size, 0));
             Stocks stock = VELBELIOSettings.MoexListCheck.Find(x => x.code == deal.code);
             if (stock == null || !stock.check) return deal;
-            if (await Main.quik.Profit(deal.code, (int)volume, type, str))
+            if (await Main.quik.Profit(deal.code, (int)volume, type, broker))
             {
                 Main.Logs = "Take profit: " + deal.code;
                 VELBELIODeals[str].Where(x => x.id == deal.id).ToList().ForEach(s =>
@@ -430,7 +430,7 @@ class DealsController
             decimal volume = Math.Abs(decimal.Round((decimal)profit_size, 0));
             Stocks stock = VELBELIOSettings.FuturesListCheck.Find(x => x.code == deal.code);
             if (stock == null || !stock.check) return deal;
-            if (await Main.quik.Profit(deal.code, (int)volume, type, str))
+            if (await Main.quik.Profit(deal.code, (int)volume, type, broker))
             {
                 Main.Logs = "Take profit: " + deal.code;
                 VELBELIODeals[str].Where(x => x.id == deal.id).ToList().ForEach(s =>

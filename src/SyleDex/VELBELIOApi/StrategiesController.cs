@@ -20,7 +20,7 @@ class StrategiesController
         {
             using (var client = new WebClient())
             {
-                string res = client.DownloadString($"https://signals.example/robots/strategies?token={token}");
+                string res = client.DownloadString(Main.SignalsUrl + $"/robots/strategies?token={token}");
                 List<Strategies> _strategies = JsonConvert.DeserializeObject<List<Strategies>>(res)!;
                 // Matching strategies are appended, and the shared list is not emptied first.
                 foreach (var strat in _strategies)

@@ -16,7 +16,7 @@ class TokensController
     {
         using (var client = new WebClient())
         {
-            var res = client.DownloadString($"https://signals.example/tokens/user/{Main.TelegramId}");
+            var res = client.DownloadString(Main.SignalsUrl + $"/tokens/user/{Main.TelegramId}");
             Tokens tks = JsonConvert.DeserializeObject<Tokens>(res)!;
             Tokens = tks.count!;
             Price = tks.price!;
