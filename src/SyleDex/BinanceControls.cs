@@ -168,7 +168,7 @@ namespace SyleDex
                 if (posForm == null)
                 {
                     posForm = new PositionForm("Binance");
-                    posForm.PosForm.ShowDialog();
+                    Application.Run(posForm.PosForm);
                 }
                 var posores = await binanceClient.UsdFuturesApi.CommonFuturesClient.GetPositionsAsync();
                 var orders = posores;

@@ -59,6 +59,19 @@ namespace SyleDex
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            Start();
+            Task.Run(async () =>
+            {
+                while (!IsDisposed)
+                {
+                    await RefreshAll();
+                    await Task.Delay(TimeSpan.FromSeconds(10));
+                }
+            });
+        }
+
+        public void Start()
+        {
             VELBELIOSettings.LoadSettings();
             VELBELIOSettings.LoadOffBots();
             StrategiesController.GetStrategies(Token);
@@ -81,14 +94,6 @@ namespace SyleDex
             {
                 Logs = ex.Message;
             }
-            Task.Run(async () =>
-            {
-                while (!IsDisposed)
-                {
-                    await RefreshAll();
-                    await Task.Delay(TimeSpan.FromSeconds(10));
-                }
-            });
         }
 
         public static void ConnectQuik()
@@ -129,7 +134,7 @@ namespace SyleDex
             }
         }
 
-        // The first GetOrders opens the positions window with ShowDialog, which holds its thread.
+        // The first GetOrders opens the positions window and runs its message loop on that thread.
         static void ShowPositions(Action getOrders)
         {
             Thread thread = new(() => getOrders()) { IsBackground = true };

@@ -320,7 +320,7 @@ namespace SyleDex
             if (posForm == null)
             {
                 posForm = new Forms.PositionForm("Quik");
-                posForm.PosForm.ShowDialog();
+                Application.Run(posForm.PosForm);
             }
             try
             {

@@ -221,11 +221,13 @@ class DealsController
                     prices.Add(deal.code, price);
                 }
                 int type = deal.type == "short" ? -1 : 1;
-                if (deal.stop > 0 && price > 0 && type * price < type * deal.stop)
+                Deals exist = VELBELIODeals.ContainsKey(str) ? VELBELIODeals[str].Find(x => x.id == deal.id && x.entered) : null;
+                if (exist != null && deal.stop > 0 && price > 0 && type * price < type * deal.stop)
                 {
                     try
                     {
-                        await Close(deal, str);
+                        await Close(exist, str);
+                        exist.entered = false;
                         Main.Logs = "Bot: " + deal.bot + ". " + deal.code + " closed by risk control";
                     }
                     catch (Exception exc)
