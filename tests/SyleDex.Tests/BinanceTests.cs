@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 using SyleDex.Forms;
 using SyleDex.VELBELIOApi;
@@ -27,14 +26,14 @@ public class BinanceTests
         Stand.Pump(() => Main.Binance.isServerConnected);
         // The sample's ETHUSDT 0.5 at 2900 holds 145 of margin at leverage 10.
         Assert.Equal("9855/10000", Main.Binance.balance);
-        Assert.Equal(Color.LightGreen, Stand.StatusColor(1));
-        Assert.Equal("Balance: Binance 9855/10000", Stand.Status(2));
+        Assert.Equal(Color.LightGreen, Stand.StatusItem(1).BackColor);
+        Assert.Equal("Balance: Binance 9855/10000", Stand.StatusItem(2).Text);
         Main.BinancePrivateKey = "wrong";
         Main.ConnectBinance();
         Stand.Pump(() => Stand.Log.Contains("Error: Connection to Binance failed"));
         Assert.False(Main.Binance.isServerConnected);
         Assert.Contains("Error: Connection to Binance failed", Stand.Log);
-        Assert.Equal(Color.Salmon, Stand.StatusColor(1));
+        Assert.Equal(Color.Salmon, Stand.StatusItem(1).BackColor);
     }
 
     [Fact]
@@ -62,12 +61,10 @@ public class BinanceTests
         _ = positions.PosGrid.Handle;
         Main.Binance.GetOrders();
         Stand.Pump(() => Stand.Coins("ETHUSDT") == 0);
-        var rows = positions.PosGrid.Rows.Cast<DataGridViewRow>().Where(r => r.Cells["my_stock"].Value != null).ToList();
-        Assert.Equal(new[] { "BTCUSDT", "ETHUSDT" }, rows.Select(r => r.Cells["my_stock"].Value));
+        Assert.Equal(new[] { "BTCUSDT", "ETHUSDT" }, Stand.Codes(positions));
         Assert.Equal(0, Stand.Coins("ETHUSDT"));
         Assert.Equal(0.017m, Stand.Coins("BTCUSDT"));
-        var cellClick = typeof(PositionForm).GetMethod("CellClick", BindingFlags.NonPublic | BindingFlags.Instance);
-        Stand.WithMessageBoxes(() => cellClick.Invoke(positions, new object[] { positions.PosGrid, new DataGridViewCellEventArgs(0, rows[0].Index) }));
+        Stand.ClickClose(positions, "BTCUSDT");
         Stand.Pump(() => Stand.Coins("BTCUSDT") == 0);
         Assert.Equal(0, Stand.Coins("BTCUSDT"));
     }

@@ -28,8 +28,8 @@ public class QuikTests
         Main.ConnectQuik();
         Assert.True(Main.quik.isServerConnected);
         Assert.Equal(500000 + 300000, Main.quik.balance);
-        Assert.Equal(Color.LightGreen, Stand.StatusColor(0));
-        Assert.Equal("Balance: QUIK 800000", Stand.Status(2));
+        Assert.Equal(Color.LightGreen, Stand.StatusItem(0).BackColor);
+        Assert.Equal("Balance: QUIK 800000", Stand.StatusItem(2).Text);
         Environment.SetEnvironmentVariable("SYLEDEX_QUIK_FILE", null);
         Main.ConnectQuik();
         Assert.False(Main.quik.isServerConnected);
@@ -177,14 +177,12 @@ public class QuikTests
         _ = positions.PosGrid.Handle;
         Main.quik.GetOrders();
         Stand.Pump(() => Stand.Shares("GAZP") == 0);
-        var rows = positions.PosGrid.Rows.Cast<DataGridViewRow>().Where(r => r.Cells["my_stock"].Value != null).ToList();
         // RIH7 is held but not ticked; GAZP is held but followed by no deal, so it is closed.
-        Assert.Equal(new[] { "GAZP", "SBER" }, rows.Select(r => r.Cells["my_stock"].Value));
+        Assert.Equal(new[] { "GAZP", "SBER" }, Stand.Codes(positions));
         Assert.Equal(0, Stand.Shares("GAZP"));
         Assert.Equal(-1, Stand.Contracts("RIH7"));
         Assert.Equal(360, Stand.Shares("SBER"));
-        var cellClick = typeof(PositionForm).GetMethod("CellClick", BindingFlags.NonPublic | BindingFlags.Instance);
-        Stand.WithMessageBoxes(() => cellClick.Invoke(positions, new object[] { positions.PosGrid, new DataGridViewCellEventArgs(0, rows[1].Index) }));
+        Stand.ClickClose(positions, "SBER");
         Assert.Equal(0, Stand.Shares("SBER"));
     }
 

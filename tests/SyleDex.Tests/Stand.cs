@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyleDex;
+using SyleDex.Forms;
 using SyleDex.VELBELIOApi;
 using Xunit;
 
@@ -102,9 +104,7 @@ static class Stand
 
     public static string Log => Window.Controls["Log"].Text;
 
-    public static string Status(int item) => Window.Controls.OfType<StatusStrip>().First().Items[item].Text;
-
-    public static System.Drawing.Color StatusColor(int item) => Window.Controls.OfType<StatusStrip>().First().Items[item].BackColor;
+    public static ToolStripItem StatusItem(int item) => Window.Controls.OfType<StatusStrip>().First().Items[item];
 
     // Runs the window's UI work (BeginInvoke from other threads) until the condition holds.
     public static void Pump(Func<bool> until = null, int ms = 3000)
@@ -158,6 +158,18 @@ static class Stand
         timer.Start();
         show();
         timer.Stop();
+    }
+
+    // The codes of a positions window's rows, in their order.
+    public static string[] Codes(PositionForm positions) =>
+        positions.PosGrid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["my_stock"].Value).Where(c => c != null).ToArray();
+
+    // Presses CLOSE on the row of that code in a positions window, and OK on its message box.
+    public static void ClickClose(PositionForm positions, string code)
+    {
+        int row = Array.IndexOf(Codes(positions), code);
+        var cellClick = typeof(PositionForm).GetMethod("CellClick", BindingFlags.NonPublic | BindingFlags.Instance);
+        WithMessageBoxes(() => cellClick.Invoke(positions, new object[] { positions.PosGrid, new DataGridViewCellEventArgs(0, row) }));
     }
 
     // Presses OK on the message boxes that the grid buttons show before they act.

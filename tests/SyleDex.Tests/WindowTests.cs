@@ -17,7 +17,7 @@ public class WindowTests
         var main = Stand.Fresh(Stand.Trading());
         main.Show();
         Assert.Equal(new[] { "MOEX Trend", "FORTS Swing", "Crypto Momentum" }, StrategyTabs.tabControl.TabPages.Cast<TabPage>().Select(p => p.Text));
-        Assert.Equal("Tokens: 25, price 10", Stand.Status(3));
+        Assert.Equal("Tokens: 25, price 10", Stand.StatusItem(3).Text);
         // The refresh draws the grids of tabs never selected too.
         Stand.Pump(() => StrategyTabs.GetTable("cry1").Rows.Count == 3, 8000);
         Assert.Equal("BTCUSDT", StrategyTabs.GetTable("cry1").Rows[0].Cells["_stock"].Value);
@@ -143,7 +143,7 @@ public class WindowTests
         Stand.Fresh();
         Main.TelegramId = "12345";
         TokensController.GetTokens();
-        Assert.Equal("Tokens: 25, price 10", Stand.Status(3));
+        Assert.Equal("Tokens: 25, price 10", Stand.StatusItem(3).Text);
         Main.TelegramId = "999";
         Assert.Throws<WebException>(() => TokensController.GetTokens());
     }
