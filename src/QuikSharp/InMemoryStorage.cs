@@ -12,7 +12,7 @@ namespace QuikSharp
         private static readonly IDictionary<string, object> Dic = new Dictionary<string, object>();
         private static IDictionary<string, object> Storage => Dic;
 
-        private object syncRoot = new object();
+        private static readonly object syncRoot = new object();
 
         public void Set<T>(string key, T value)
         {

@@ -46,6 +46,7 @@ namespace SyleDex
             else
             {
                 binanceClient.Dispose();
+                binanceClient = null;
                 Main.BinanceStatus = Color.Salmon;
                 Main.Logs = "Error: Connection to Binance failed";
             }
@@ -111,7 +112,7 @@ namespace SyleDex
         public async Task<bool> Close(string secCode, decimal size, string type, bool reduceOnly = true)
         {
             var result = await binanceClient.UsdFuturesApi.Trading.PlaceOrderAsync(secCode,
-                type == "long" ? OrderSide.Buy : OrderSide.Sell, FuturesOrderType.Market, quantity: size, reduceOnly: false);
+                type == "long" ? OrderSide.Buy : OrderSide.Sell, FuturesOrderType.Market, quantity: size, reduceOnly: reduceOnly);
             
             return result.Success; 
         }
@@ -119,6 +120,11 @@ namespace SyleDex
         public async void CloseAll(string secCode)
         {
             var positions = await binanceClient.UsdFuturesApi.CommonFuturesClient.GetPositionsAsync();
+            if (!positions.Success)
+            {
+                Main.Logs = secCode + ": " + positions.Error?.Message;
+                return;
+            }
             foreach (var position in positions.Data)
             {
                 if (position.Symbol == secCode)
@@ -168,7 +174,7 @@ namespace SyleDex
                 if (posForm == null)
                 {
                     posForm = new PositionForm("Binance");
-                    Application.Run(posForm.PosForm);
+                    posForm.PosForm.Show();
                 }
                 var posores = await binanceClient.UsdFuturesApi.CommonFuturesClient.GetPositionsAsync();
                 var orders = posores;
@@ -201,9 +207,9 @@ namespace SyleDex
 
                             RebalancePortfol(positions);
                         }));
-                    } catch
+                    } catch (Exception ex)
                     {
-                        //ignore
+                        Main.Logs = ex.Message;
                     }
                 }
             }

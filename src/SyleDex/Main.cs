@@ -134,12 +134,10 @@ namespace SyleDex
             }
         }
 
-        // The first GetOrders opens the positions window and runs its message loop on that thread.
+        // The first GetOrders opens the positions window, so it runs on the main window's thread.
         static void ShowPositions(Action getOrders)
         {
-            Thread thread = new(() => getOrders()) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            OnForm(f => getOrders());
         }
 
         static void OnForm(Action<Main> action)

@@ -94,6 +94,7 @@ namespace SyleDex
             }
             catch
             {
+                balance = 0;
             }
             try
             {
@@ -205,7 +206,7 @@ namespace SyleDex
                 List<QuikSharp.DataStructures.StopOrder> ords = await Terminal.StopOrders.GetStopOrders(classCode, secCode);
                 foreach (var o in ords)
                 {
-                    Terminal.StopOrders.KillStopOrder(o);
+                    await Terminal.StopOrders.KillStopOrder(o);
                 }
             }
             catch (Exception ex)
@@ -270,7 +271,7 @@ namespace SyleDex
                         if (o.CurrentBalance != 0 && o.LimitKind == LimitKind.T2)
                         {
                             await Close(o.SecCode,
-                                (int)Math.Abs(o.CurrentBalance / tool.Lot), 
+                                (int)Math.Abs(o.CurrentBalance / SetTool(o.SecCode).Lot), 
                                 o.CurrentBalance > 0 ? "short" : "long", str);
                         }
                     }
@@ -301,7 +302,7 @@ namespace SyleDex
                 {
                     if ((await Terminal.Orders.SendMarketOrder(classCode, secCode, account,
                         type == "short" ? Operation.Sell : Operation.Buy,
-                        size, ExecutionCondition.PUT_IN_QUEUE, client).ConfigureAwait(false)).TransID > 0) return true;
+                        size, ExecutionCondition.PUT_IN_QUEUE, client).ConfigureAwait(false)).OrderNum > 0) return true;
                     else return false;
                 }
                 catch (Exception ex)
@@ -320,7 +321,7 @@ namespace SyleDex
             if (posForm == null)
             {
                 posForm = new Forms.PositionForm("Quik");
-                Application.Run(posForm.PosForm);
+                posForm.PosForm.Show();
             }
             try
             {

@@ -103,7 +103,7 @@ namespace ScottPlot
             var xs = new List<double>();
             var ys = new List<double>();
             foreach (var c in candles)
-                for (int i = 0; i < c.OHLCs.Length; i++)
+                for (int i = 0; i < c.OHLCs.Count; i++)
                 {
                     var o = c.OHLCs[i];
                     xs.Add(c.X(i) - c.W(i) / 2);
@@ -163,7 +163,7 @@ namespace ScottPlot
             foreach (var c in candles)
             {
                 using var wick = new Pen(c.WickColor);
-                for (int i = 0; i < c.OHLCs.Length; i++)
+                for (int i = 0; i < c.OHLCs.Count; i++)
                 {
                     var o = c.OHLCs[i];
                     float x = px(c.X(i)), w = Math.Max(1, (px(c.W(i)) - px(0)) * 0.8f);
@@ -210,12 +210,14 @@ namespace ScottPlot.Plottable
 {
     public class CandlePlot
     {
-        internal readonly OHLC[] OHLCs;
+        internal readonly List<OHLC> OHLCs;
         public bool Sequential { get; set; }
         public Color WickColor { get; set; } = Color.Black;
         public int YAxisIndex { get; set; }
 
-        internal CandlePlot(OHLC[] ohlcs) => OHLCs = ohlcs;
+        internal CandlePlot(OHLC[] ohlcs) => OHLCs = new List<OHLC>(ohlcs);
+
+        public void Add(OHLC ohlc) => OHLCs.Add(ohlc);
 
         // sequential candles sit at their index, others at their OLE date with their own width
         internal double X(int i) => Sequential ? i : OHLCs[i].DateTime.ToOADate() + OHLCs[i].TimeSpan.TotalDays / 2;

@@ -57,16 +57,19 @@ public class BinanceTests
         Started(Stand.Trading(), "BTC", "ETH");
         Stand.Run(DealsController.GetDeals("cry1"));
         Stand.Run(DealsController.GetDeals("cry1"));
-        var positions = Main.Binance.posForm = new PositionForm("Binance");
-        _ = positions.PosGrid.Handle;
-        Main.Binance.GetOrders();
-        Stand.Pump(() => Stand.Coins("ETHUSDT") == 0);
+        var refresh = Main.RefreshAll();
+        Stand.Pump(() => refresh.IsCompleted && Stand.Coins("ETHUSDT") == 0);
+        var positions = Main.Binance.posForm;
         Assert.Equal(new[] { "BTCUSDT", "ETHUSDT" }, Stand.Codes(positions));
         Assert.Equal(0, Stand.Coins("ETHUSDT"));
         Assert.Equal(0.017m, Stand.Coins("BTCUSDT"));
         Stand.ClickClose(positions, "BTCUSDT");
         Stand.Pump(() => Stand.Coins("BTCUSDT") == 0);
         Assert.Equal(0, Stand.Coins("BTCUSDT"));
+        // A second CLOSE on the row, not yet redrawn, only reduces: there is nothing left to close.
+        Stand.ClickClose(positions, "BTCUSDT");
+        Assert.Equal(0, Stand.Coins("BTCUSDT"));
+        positions.PosForm.Close();
     }
 
     [Fact]
@@ -78,5 +81,8 @@ public class BinanceTests
         Assert.Equal(0, Stand.Coins("ETHUSDT"));
         Assert.True(Stand.Run(Main.Binance.CheckPrice(new Deals { code = "BTCUSDT", enter1 = 60030 })));
         Assert.False(Stand.Run(Main.Binance.CheckPrice(new Deals { code = "BTCUSDT", enter1 = 59000 })));
+        Environment.SetEnvironmentVariable("SYLEDEX_BINANCE_FILE", null);
+        Main.Binance.CloseAll("ETHUSDT");
+        Assert.Contains("ETHUSDT: Exchange is not reachable", Stand.Log);
     }
 }

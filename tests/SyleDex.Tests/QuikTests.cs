@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using ScottPlot;
 using ScottPlot.Plottable;
 using SyleDex.Forms;
@@ -84,9 +85,27 @@ public class QuikTests
         Assert.Equal(360, Stand.Shares("SBER"));
         Assert.Equal(105, Followed("moex1").Single().id);
         Stand.Edit(Stand.SignalsFile, d => Stand.Deal(d, "moex1", 105).Remove());
+        // A close that the terminal refuses leaves the deal followed, and the next refresh closes it.
+        Main.QuikMoexKey = "L01-WRONG";
+        Stand.Run(DealsController.GetDeals("moex1"));
+        Assert.Equal(360, Stand.Shares("SBER"));
+        Assert.True(Followed("moex1").Single().entered);
+        Main.QuikMoexKey = "L01-00000F00";
         Stand.Run(DealsController.GetDeals("moex1"));
         Assert.Equal(0, Stand.Shares("SBER"));
         Assert.False(Followed("moex1").Single().entered);
+    }
+
+    [Fact]
+    public void An_unreadable_deals_file_is_kept_and_its_strategy_follows_nothing()
+    {
+        Started(Stand.Trading(), "SBER");
+        Directory.CreateDirectory(Stand.Dir + "/deals");
+        File.WriteAllText(Stand.Dir + "/deals/moex1.velbelio", "[{\"id\":101,");
+        for (int i = 0; i < 3; i++) Stand.Run(DealsController.GetDeals("moex1"));
+        Assert.Equal(0, Stand.Shares("SBER"));
+        Assert.Equal("[{\"id\":101,", File.ReadAllText(Stand.Dir + "/deals/moex1.velbelio"));
+        Assert.Contains("Strategy moex1: ", Stand.Log);
     }
 
     [Fact]
@@ -141,6 +160,10 @@ public class QuikTests
         Stand.WithMessageBoxes(() => Click(0, "_clear"));
         Assert.Equal(0, Stand.Shares("SBER"));
         Assert.Empty(Followed("moex1"));
+        // STOP on a deal that is not followed has no size to close.
+        Stand.WithMessageBoxes(() => Click(1, "_clear"));
+        Assert.Contains("Close GAZP error! Size: 0", Stand.Log);
+        Assert.Equal(100, Stand.Shares("GAZP"));
         // OPEN sends GAZP's short deal: 100000 rub / (10 x 130.2) = 77 lots.
         Stand.WithMessageBoxes(() => Click(1, "_open"));
         Assert.Equal(100 - 770, Stand.Shares("GAZP"));
@@ -173,23 +196,31 @@ public class QuikTests
         Started(Stand.Trading(), "SBER", "GAZP");
         Stand.Run(DealsController.GetDeals("moex1"));
         Stand.Run(DealsController.GetDeals("moex1"));
-        var positions = Main.quik.posForm = new PositionForm("Quik");
-        _ = positions.PosGrid.Handle;
-        Main.quik.GetOrders();
-        Stand.Pump(() => Stand.Shares("GAZP") == 0);
+        // The refresh opens the window and fills it at once.
+        var refresh = Main.RefreshAll();
+        Stand.Pump(() => refresh.IsCompleted && Stand.Shares("GAZP") == 0);
+        var positions = Main.quik.posForm;
         // RIH7 is held but not ticked; GAZP is held but followed by no deal, so it is closed.
         Assert.Equal(new[] { "GAZP", "SBER" }, Stand.Codes(positions));
+        Assert.True(positions.PosGrid.Right <= positions.PosForm.ClientSize.Width && positions.PosGrid.Bottom <= positions.PosForm.ClientSize.Height);
         Assert.Equal(0, Stand.Shares("GAZP"));
         Assert.Equal(-1, Stand.Contracts("RIH7"));
         Assert.Equal(360, Stand.Shares("SBER"));
         Stand.ClickClose(positions, "SBER");
         Assert.Equal(0, Stand.Shares("SBER"));
+        positions.PosForm.Close();
     }
 
     [Fact]
     public void Close_all_and_close_stop_orders_work_when_called()
     {
         Stand.Fresh();
+        // GAZP's lot is 1 here and SBER's 10: each holding is closed in lots of its own.
+        Stand.Edit(Stand.QuikFile, d =>
+        {
+            d["securities"][1]["lot"] = 1;
+            ((JArray)d["depo"]).Add(JObject.FromObject(new { code = "SBER", net = 50, price = 280 }));
+        });
         Main.ConnectQuik();
         Main.quik.CloseStopOrders("SiH7");
         Stand.Pump(() => !Main.quik.Terminal.StopOrders.GetStopOrders("SPBFUT", "SiH7").Result.Any());
@@ -199,5 +230,6 @@ public class QuikTests
         Stand.Pump(() => Stand.Contracts("RIH7") == 0 && Stand.Shares("GAZP") == 0);
         Assert.Equal(0, Stand.Contracts("RIH7"));
         Assert.Equal(0, Stand.Shares("GAZP"));
+        Assert.Equal(0, Stand.Shares("SBER"));
     }
 }

@@ -37,6 +37,7 @@ public class WindowTests
             shown = form.Controls["MoexVolume"].Text;
             shownEnd = ((DateTimePicker)form.Controls["MoexTimeEnd"]).Value;
             form.Controls["FuturesVolume"].Text = "250000";
+            form.Controls["CryptoVolume"].Text = "";
             ((CheckBox)form.Controls["FuturesEnable"]).Checked = true;
             form.Controls["Token"].Text = "demo-token";
             Save(form);
@@ -51,6 +52,7 @@ public class WindowTests
         Assert.Equal(5000, Main.MoexVolumeDeal);
         Assert.True(Main.FuturesEnable);
         Assert.Equal("demo-token", Main.Token);
+        Assert.Equal(0, Main.CryptoVolumeDeal);
     }
 
     [Fact]
@@ -96,6 +98,7 @@ public class WindowTests
         {
             ((CheckBox)form.Controls["SBER"]).Checked = true;
             form.Controls["Si_lvg"].Text = "200";
+            form.Controls["GAZP_lvg"].Text = "";
             Save(form);
         });
         VELBELIOSettings.MoexListCheck = VELBELIOSettings.FuturesListCheck = null;
@@ -103,6 +106,7 @@ public class WindowTests
         Assert.True(VELBELIOSettings.MoexListCheck.Single(s => s.codeTS == "SBER").check);
         Assert.False(VELBELIOSettings.MoexListCheck.Single(s => s.codeTS == "GAZP").check);
         Assert.Equal(200, VELBELIOSettings.FuturesListCheck.Single(s => s.codeTS == "Si").lvg);
+        Assert.Equal(100, VELBELIOSettings.MoexListCheck.Single(s => s.codeTS == "GAZP").lvg);
     }
 
     [Fact]
@@ -113,6 +117,7 @@ public class WindowTests
         {
             ((CheckBox)form.Controls["ETH"]).Checked = true;
             form.Controls["BTC_lvg"].Text = "500";
+            form.Controls["ETH_lvg"].Text = "";
             Save(form);
         });
         Assert.Contains("\"lvg\":500", File.ReadAllText(Stand.Dir + "/settings/cryptolist.velbelio"));
@@ -120,6 +125,7 @@ public class WindowTests
         VELBELIOSettings.LoadSettings();
         Assert.True(VELBELIOSettings.CryptoListCheck.Single(s => s.codeTS == "ETH").check);
         Assert.Equal(300, VELBELIOSettings.CryptoListCheck.Single(s => s.codeTS == "BTC").lvg);
+        Assert.Equal(100, VELBELIOSettings.CryptoListCheck.Single(s => s.codeTS == "ETH").lvg);
         Assert.Equal(30, DealsController.GetLeverageVolume(10, "BTC", "crypto"));
     }
 

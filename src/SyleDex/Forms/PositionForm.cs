@@ -17,8 +17,7 @@ public class PositionForm
     public Form PosForm;
     public DataGridView PosGrid;
     /// <summary>
-    /// The grid is sized from these values rather than from the form's bounds: 700 * .95 gives 665
-    /// pixels each way.
+    /// The grid is sized from these values, which take the form's client size: 95% of it each way.
     /// </summary>
     private double width = 700;
     private double height = 700;
@@ -28,6 +27,8 @@ public class PositionForm
         PosForm.Text = "Positions:"+broker;
 
         PosForm.SetBounds(10,10,500,400);
+        width = PosForm.ClientSize.Width;
+        height = PosForm.ClientSize.Height;
         PosForm.Icon = new System.Drawing.Icon(SystemIcons.Hand, 40, 40);
         PosForm.ControlBox = false;
 

@@ -249,8 +249,8 @@ internal class StrategyTabs
                 int id = (int)dgv.Rows[e.RowIndex].Cells["_id"].Value;
                 string code = dgv.Rows[e.RowIndex].Cells["_stock"].Value.ToString();
                 string type = dgv.Rows[e.RowIndex].Cells["_typestr"].Value.ToString();
-                // An empty or non-numeric MySize cell makes decimal.Parse throw.
-                decimal size = decimal.Parse(dgv.Rows[e.RowIndex].Cells["_mysize"].Value.ToString());
+                // An empty MySize cell, a deal not followed, gives size 0, which Close refuses.
+                decimal.TryParse(dgv.Rows[e.RowIndex].Cells["_mysize"].Value.ToString(), out decimal size);
                 // The closing side is the opposite of the deal's: a "short" deal closes with
                 // "long", and any other value closes with "short".
                 type = type == "short" ? "long" : "short";
@@ -313,10 +313,11 @@ internal class StrategyTabs
     /// <summary>
     /// Removes the deal from the in-memory list and saves the strategy's whole list; no order is
     /// sent and the grid row is not touched here. If no deal has that id, Remove finds nothing and
-    /// the unchanged list is saved.
+    /// the unchanged list is saved; before the strategy's deals are loaded there is nothing to drop.
     /// </summary>
     public static async void Clean(string str, int dealId)
     {
+        if (!SyleDex.VELBELIOApi.DealsController.VELBELIODeals.ContainsKey(str)) return;
         var deal = SyleDex.VELBELIOApi.DealsController.VELBELIODeals[str].Find(x => x.id == dealId)!; // clean bot table
         SyleDex.VELBELIOApi.DealsController.VELBELIODeals[str].Remove(deal);
         SyleDex.VELBELIOApi.DealsController.SaveDeals(str, SyleDex.VELBELIOApi.DealsController.VELBELIODeals[str]);

@@ -22,6 +22,7 @@ namespace SyleDex.VELBELIOApi
       TimeSpan interval = new TimeSpan(1, 0, 0);
       int limit = 500;
       var candles = await GetCandles(code, interval, limit, str);
+      if (candles == null || candles.Count == 0) return;
       var prices = new OHLC[candles.Count];
       double[] ux = new double[candles.Count];
       string[] uxl = new string[candles.Count];
@@ -130,11 +131,14 @@ namespace SyleDex.VELBELIOApi
           if (index != -1)
           {
             prices[index].Close = (double)data.close;
+            prices[index].High = (double)data.high;
+            prices[index].Low = (double)data.low;
           }
           else
           {
             Array.Resize(ref prices, prices.Length + 1);
             prices[prices.Length - 1] = new OHLC((double)data.open, (double)data.high, (double)data.low, (double)data.close, data.time, interval);
+            cndl.Add(prices[prices.Length - 1]);
           }
           price.Y = (double)data.close;
           if (Chart.InvokeRequired && !Chart.IsDisposed)
@@ -153,11 +157,14 @@ namespace SyleDex.VELBELIOApi
           if (index != -1)
           {
             prices[index].Close = (double)data.Data.Data.ClosePrice;
+            prices[index].High = (double)data.Data.Data.HighPrice;
+            prices[index].Low = (double)data.Data.Data.LowPrice;
           }
           else
           {
             Array.Resize(ref prices, prices.Length + 1);
             prices[prices.Length - 1] = new OHLC((double)data.Data.Data.OpenPrice, (double)data.Data.Data.HighPrice, (double)data.Data.Data.LowPrice, (double)data.Data.Data.ClosePrice, data.Data.Data.OpenTime.AddHours(3), interval);
+            cndl.Add(prices[prices.Length - 1]);
           }
 
           price.Y = (double)data.Data.Data.ClosePrice;
@@ -240,15 +247,22 @@ namespace SyleDex.VELBELIOApi
     {
       List<Candles> candles = null;
 
-      switch (StrategiesController.GetBroker(str))
+      try
       {
-        case "moex":
-        case "futures":
-          candles = await Main.quik.GetHistory(code, GetCandleInterval(interval), limit);
-          break;
-        case "crypto":
-          candles = await Main.Binance.GetHistory(code, interval, limit);
-          break;
+        switch (StrategiesController.GetBroker(str))
+        {
+          case "moex":
+          case "futures":
+            candles = await Main.quik.GetHistory(code, GetCandleInterval(interval), limit);
+            break;
+          case "crypto":
+            candles = await Main.Binance.GetHistory(code, interval, limit);
+            break;
+        }
+      }
+      catch (Exception ex)
+      {
+        Main.Logs = ex.Message;
       }
 
       return candles;

@@ -16,6 +16,7 @@ class DealsController
     public static Dictionary<string, bool> InitDeals = new();
     public static List<string> OffBots = new();
     public static Dictionary<string, bool> ProcessingDeals = new();
+    static readonly Font RegularFont = new("Segoe UI", 9, FontStyle.Regular), BoldFont = new("Segoe UI", 9, FontStyle.Bold);
 
     public static async Task<List<Deals>> GetDeals(string str)
     {
@@ -41,9 +42,10 @@ class DealsController
             if (!InitDeals.ContainsKey(str)) InitDeals.Add(str, true);
             RiskControl(str);
         }
-        catch (Exception)
+        catch (Exception exc)
         {
             ProcessingDeals[str] = false;
+            Main.Logs = "Strategy " + str + ": " + exc.Message;
         }
         return deals;
     }
@@ -86,7 +88,7 @@ class DealsController
                 Color color_type = deal.type == "short" ? Color.Salmon : Color.LightGreen;
                 Stocks stock = CheckStockAccess(deal.codeTS, prefix, false);
                 Color cell_color = stock == null || !stock.check ? Color.MistyRose : Color.PowderBlue;
-                Font cell_font = new Font("Segoe UI", 9, stock == null || !stock.check ? FontStyle.Regular : FontStyle.Bold);
+                Font cell_font = stock == null || !stock.check ? RegularFont : BoldFont;
                 //indicators
                 Deals existdeal = VELBELIODeals.ContainsKey(prefix) ? VELBELIODeals[prefix].Find(x => x.id == deal.id) : null;
                 string star = existdeal != null ? Uchars.STAR : "";
@@ -106,7 +108,7 @@ class DealsController
                 if (deal.enter1_ch == 1)
                 {
                     table.Rows[i].Cells["_enter"].Style.BackColor = Color.LightBlue;
-                    var font = new Font("Segoe UI", 9, FontStyle.Bold);
+                    var font = BoldFont;
                     table.Rows[i].Cells["_enter"].Style.Font = font;
                     if (deal.pl < 0) table.Rows[i].Cells["_pl"].Style.BackColor = Color.Salmon;
                     else if (deal.pl < 1) table.Rows[i].Cells["_pl"].Style.BackColor = Color.LightGoldenrodYellow;
@@ -155,7 +157,7 @@ class DealsController
             VELBELIOSettings.LoadSettings();
             return false;
         }
-        CloseNotFinded(str);
+        await CloseNotFinded(str);
         foreach (Deals deal in AdminDeals[str])
         {
             if (deal.enter1_ch == 0) continue;
@@ -226,9 +228,11 @@ class DealsController
                 {
                     try
                     {
-                        await Close(exist, str);
-                        exist.entered = false;
-                        Main.Logs = "Bot: " + deal.bot + ". " + deal.code + " closed by risk control";
+                        if (await Close(exist, str))
+                        {
+                            exist.entered = false;
+                            Main.Logs = "Bot: " + deal.bot + ". " + deal.code + " closed by risk control";
+                        }
                     }
                     catch (Exception exc)
                     {
@@ -276,6 +280,9 @@ class DealsController
         }
         catch (Exception)
         {
+            // Unread, the file is kept: nothing is followed or saved for the strategy until it reads.
+            VELBELIODeals.Remove(str);
+            throw;
         }
     }
 
@@ -490,15 +497,15 @@ class DealsController
         return closed;
     }
 
-    public static void CloseNotFinded(string str)
+    public static async Task CloseNotFinded(string str)
     {
         for (int i = 0; i < VELBELIODeals[str].Count; i++)
         {
             Deals deal = VELBELIODeals[str][i];
             if (deal.entered && AdminDeals[str].Find(x => x.code == deal.code && x.bot == deal.bot) == null)
             {
-                Close(deal, str);
-                VELBELIODeals[str][i].entered = false;
+                if (await Close(deal, str) || deal.current_size == 0)
+                    VELBELIODeals[str][i].entered = false;
             }
         }
     }

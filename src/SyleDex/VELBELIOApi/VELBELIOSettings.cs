@@ -42,10 +42,10 @@ namespace SyleDex.VELBELIOApi
                     sw.Close();
                     if (tradingSettings != null)
                     {
-                        Main.MoexVolumeDeal = double.Parse(tradingSettings.MoexVolume);
-                        Main.FuturesVolumeDeal = double.Parse(tradingSettings.FuturesVolume);
-                        Main.CryptoVolumeDeal = double.Parse(tradingSettings.CryptoVolume);
-                        Main.NyseVolumeDeal = double.Parse(tradingSettings.NyseVolume);
+                        double.TryParse(tradingSettings.MoexVolume, out Main.MoexVolumeDeal);
+                        double.TryParse(tradingSettings.FuturesVolume, out Main.FuturesVolumeDeal);
+                        double.TryParse(tradingSettings.CryptoVolume, out Main.CryptoVolumeDeal);
+                        double.TryParse(tradingSettings.NyseVolume, out Main.NyseVolumeDeal);
                         Main.MoexEnable = tradingSettings.MoexEnable;
                         Main.FuturesEnable = tradingSettings.FuturesEnable;
                         Main.CryptoEnable = tradingSettings.CryptoEnable;
@@ -426,6 +426,7 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Controls.Add(rsValue);
             settingsForm.Controls.Add(sendBtn);
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         public static void TradingSettingsSave_Click(object sender, EventArgs e) //Сохраняем параметры Trading.
@@ -488,10 +489,10 @@ namespace SyleDex.VELBELIOApi
                 tradingSettings.RiskControl = rsValue;
                 sw.WriteLine(JsonConvert.SerializeObject(tradingSettings));
 
-                Main.MoexVolumeDeal = double.Parse(moexVolume);
-                Main.FuturesVolumeDeal = double.Parse(futuresVolume);
-                Main.CryptoVolumeDeal = double.Parse(cryptoVolume);
-                Main.NyseVolumeDeal = double.Parse(nyseVolume);
+                double.TryParse(moexVolume, out Main.MoexVolumeDeal);
+                double.TryParse(futuresVolume, out Main.FuturesVolumeDeal);
+                double.TryParse(cryptoVolume, out Main.CryptoVolumeDeal);
+                double.TryParse(nyseVolume, out Main.NyseVolumeDeal);
                 Main.CryptoEnable = enableCrypto;
                 Main.MoexEnable = enableMoex;
                 Main.FuturesEnable = enableFutures;
@@ -600,6 +601,7 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Controls.Add(lotsValue);
             settingsForm.Controls.Add(sendBtn);
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         // сохраняем quik
@@ -700,6 +702,7 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Controls.Add(autoconnectValue);
             settingsForm.Controls.Add(sendBtn);
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         // сохраняем binance
@@ -781,6 +784,7 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Controls.Add(sendBtn);
 
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         public static void MoexListSave_Click(object sender, EventArgs e)
@@ -790,7 +794,7 @@ namespace SyleDex.VELBELIOApi
                 CheckBox item = (settingsForm.Controls[FuturesListCheck[i].codeTS] as CheckBox);
                 TextBox lvg = (settingsForm.Controls[FuturesListCheck[i].codeTS + "_lvg"] as TextBox);
                 FuturesListCheck[i].check = item.Checked;
-                FuturesListCheck[i].lvg = double.Parse(lvg.Text);
+                FuturesListCheck[i].lvg = double.TryParse(lvg.Text, out double value) ? value : 100;
             }
 
             using (StreamWriter sw = File.CreateText(SettingsPath + "\\futureslist.velbelio"))
@@ -803,7 +807,7 @@ namespace SyleDex.VELBELIOApi
                 CheckBox item = (settingsForm.Controls[MoexListCheck[i].codeTS] as CheckBox);
                 TextBox lvg = (settingsForm.Controls[MoexListCheck[i].codeTS + "_lvg"] as TextBox);
                 MoexListCheck[i].check = item.Checked;
-                MoexListCheck[i].lvg = double.Parse(lvg.Text);
+                MoexListCheck[i].lvg = double.TryParse(lvg.Text, out double value) ? value : 100;
             }
 
             using (StreamWriter sw = File.CreateText(SettingsPath + "\\moexlist.velbelio"))
@@ -849,6 +853,7 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Controls.Add(sendBtn);
 
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         public static void CryptoListSave_Click(object sender, EventArgs e)
@@ -858,7 +863,7 @@ namespace SyleDex.VELBELIOApi
                 CheckBox item = (settingsForm.Controls[CryptoListCheck[i].codeTS] as CheckBox);
                 TextBox lvg = (settingsForm.Controls[CryptoListCheck[i].codeTS + "_lvg"] as TextBox);
                 CryptoListCheck[i].check = item.Checked;
-                CryptoListCheck[i].lvg = double.Parse(lvg.Text);
+                CryptoListCheck[i].lvg = double.TryParse(lvg.Text, out double value) ? value : 100;
             }
 
             using (StreamWriter sw = File.CreateText(SettingsPath + "\\cryptolist.velbelio"))
