@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Windows.Forms;
-using SyleDex.Forms;
 using SyleDex.VELBELIOApi;
 using Xunit;
 
