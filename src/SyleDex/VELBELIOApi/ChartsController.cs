@@ -24,15 +24,15 @@ namespace SyleDex.VELBELIOApi
       var candles = await GetCandles(code, interval, limit, str);
       if (candles == null || candles.Count == 0) return;
       var prices = new OHLC[candles.Count];
-      double[] ux = new double[candles.Count];
-      string[] uxl = new string[candles.Count];
+      double[] tickPositions = new double[candles.Count];
+      string[] tickLabels = new string[candles.Count];
       for (int i = 0; i < candles.Count; i++)
       {
         prices[i] = new OHLC(candles[i].open, candles[i].high, candles[i].low, candles[i].close, candles[i].time, interval, 0);
-        ux[i] = i;
-        uxl[i] = i % 5 == 0 ? candles[i].time.ToString("dd.MM") + "\n" + candles[i].time.ToString("HH:mm") : "";
+        tickPositions[i] = i;
+        tickLabels[i] = i % 5 == 0 ? candles[i].time.ToString("dd.MM") + "\n" + candles[i].time.ToString("HH:mm") : "";
       }
-      Chart.Plot.XTicks(ux, uxl);
+      Chart.Plot.XTicks(tickPositions, tickLabels);
       var cndl = Chart.Plot.AddCandlesticks(prices);
       cndl.Sequential = true;
       Chart.Plot.XAxis.DateTimeFormat(false);
@@ -84,31 +84,31 @@ namespace SyleDex.VELBELIOApi
 
         if (d.profit4 != 0)
         {
-          var profit3Line = Chart.Plot.PlotHLine(d.profit4, Color.Green, 1, null, false, Double.NegativeInfinity, double.PositiveInfinity);
-          profit3Line.PositionLabel = true;
-          profit3Line.PositionFormatter = dFunc;
-          profit3Line.YAxisIndex = 0;
-          profit3Line.PositionLabelBackground = Color.Green;
+          var profit4Line = Chart.Plot.PlotHLine(d.profit4, Color.Green, 1, null, false, Double.NegativeInfinity, double.PositiveInfinity);
+          profit4Line.PositionLabel = true;
+          profit4Line.PositionFormatter = dFunc;
+          profit4Line.YAxisIndex = 0;
+          profit4Line.PositionLabelBackground = Color.Green;
         }
 
         if (d.enter1_ch == 1)
         {
-          double index = GetCanleIndexByTime(d.enter1_date, prices);
+          double index = GetCandleIndexByTime(d.enter1_date, prices);
           Chart.Plot.AddMarker(index, d.enter1, d.type == "long" ? MarkerShape.filledTriangleUp : MarkerShape.filledTriangleDown, 15, d.type == "long" ? Color.DarkGreen : Color.DarkRed);
         }
         if (d.profit1_ch == 1)
         {
-          double index = GetCanleIndexByTime(d.profit1_date, prices);
+          double index = GetCandleIndexByTime(d.profit1_date, prices);
           Chart.Plot.AddMarker(index, d.profit1, MarkerShape.filledCircle, 10, d.type == "long" ? Color.DarkGreen : Color.DarkRed);
         }
         if (d.profit2_ch == 1)
         {
-          double index = GetCanleIndexByTime(d.profit2_date, prices);
+          double index = GetCandleIndexByTime(d.profit2_date, prices);
           Chart.Plot.AddMarker(index, d.profit2, MarkerShape.filledCircle, 10, d.type == "long" ? Color.DarkGreen : Color.DarkRed);
         }
         if (d.profit3_ch == 1)
         {
-          double index = GetCanleIndexByTime(d.profit3_date, prices);
+          double index = GetCandleIndexByTime(d.profit3_date, prices);
           Chart.Plot.AddMarker(index, d.profit3, MarkerShape.filledCircle, 10, d.type == "long" ? Color.DarkGreen : Color.DarkRed);
         }
       }
@@ -130,17 +130,17 @@ namespace SyleDex.VELBELIOApi
           int index = Array.FindIndex(prices, x => x.DateTime == data.time);
           if (index != -1)
           {
-            prices[index].Close = (double)data.close;
-            prices[index].High = (double)data.high;
-            prices[index].Low = (double)data.low;
+            prices[index].Close = data.close;
+            prices[index].High = data.high;
+            prices[index].Low = data.low;
           }
           else
           {
             Array.Resize(ref prices, prices.Length + 1);
-            prices[prices.Length - 1] = new OHLC((double)data.open, (double)data.high, (double)data.low, (double)data.close, data.time, interval);
+            prices[prices.Length - 1] = new OHLC(data.open, data.high, data.low, data.close, data.time, interval);
             cndl.Add(prices[prices.Length - 1]);
           }
-          price.Y = (double)data.close;
+          price.Y = data.close;
           if (Chart.InvokeRequired && !Chart.IsDisposed)
             Chart.Invoke(new MethodInvoker(() =>
             {
@@ -230,7 +230,7 @@ namespace SyleDex.VELBELIOApi
       return cInterval;
     }
 
-    public static double GetCanleIndexByTime(DateTime? dt, OHLC[] prices)
+    public static double GetCandleIndexByTime(DateTime? dt, OHLC[] prices)
     {
       double index = 0;
       for (int i = 0; i < prices.Length; i++)
