@@ -146,7 +146,7 @@ public class PositionForm
                 // goes to Main.Binance as a decimal.
                 if (dgv.Rows[e.RowIndex].Cells["my_broker"].Value.ToString() == "binance") 
                 {
-                    if (Main.Binance != null!)
+                    if (Main.Binance != null)
                     {
                         string stock = dgv.Rows[e.RowIndex].Cells["my_stock"].Value.ToString(); 
                         decimal size = decimal.Parse(dgv.Rows[e.RowIndex].Cells["my_size"].Value.ToString());

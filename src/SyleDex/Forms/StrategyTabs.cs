@@ -54,8 +54,8 @@ internal class StrategyTabs
         label.Left = 0;
         tp.Controls.Add(label);
 
-        DataGridView table1 = CreateDataGrid(str);
-        tp.Controls.Add(table1);
+        DataGridView table = CreateDataGrid(str);
+        tp.Controls.Add(table);
         
         return tp;
     }
@@ -85,10 +85,10 @@ internal class StrategyTabs
         id.Name = "_id";
         table.Columns.Add(id);
         
-        DataGridViewTextBoxColumn broker1 = new DataGridViewTextBoxColumn();
-        broker1.Visible = false;
-        broker1.Name = "_str";
-        table.Columns.Add(broker1);
+        DataGridViewTextBoxColumn strategy = new DataGridViewTextBoxColumn();
+        strategy.Visible = false;
+        strategy.Name = "_str";
+        table.Columns.Add(strategy);
 
         DataGridViewTextBoxColumn stock = new DataGridViewTextBoxColumn();
         stock.Name = "_stock";
@@ -151,23 +151,23 @@ internal class StrategyTabs
         check.Width = 30;
         table.Columns.Add(check);
         
-        DataGridViewButtonColumn btn0 = new DataGridViewButtonColumn();
-        btn0.Name = "_open";
-        btn0.HeaderText = ("OPEN");
-        btn0.Width = 60;
-        table.Columns.Add(btn0);
+        DataGridViewButtonColumn open = new DataGridViewButtonColumn();
+        open.Name = "_open";
+        open.HeaderText = ("OPEN");
+        open.Width = 60;
+        table.Columns.Add(open);
         
-        DataGridViewTextBoxColumn myentery1 = new DataGridViewTextBoxColumn();
-        myentery1.Name = "_myenterch";
-        myentery1.HeaderText = ("");
-        myentery1.Width = 40;
-        table.Columns.Add(myentery1);
+        DataGridViewTextBoxColumn myEnterCh = new DataGridViewTextBoxColumn();
+        myEnterCh.Name = "_myenterch";
+        myEnterCh.HeaderText = ("");
+        myEnterCh.Width = 40;
+        table.Columns.Add(myEnterCh);
         
-        DataGridViewTextBoxColumn myentery2 = new DataGridViewTextBoxColumn();
-        myentery2.Name = "_myenter";
-        myentery2.HeaderText = ("MyEnter");
-        myentery2.Width = 40;
-        table.Columns.Add(myentery2);
+        DataGridViewTextBoxColumn myEnter = new DataGridViewTextBoxColumn();
+        myEnter.Name = "_myenter";
+        myEnter.HeaderText = ("MyEnter");
+        myEnter.Width = 40;
+        table.Columns.Add(myEnter);
 
         
         DataGridViewTextBoxColumn mysize = new DataGridViewTextBoxColumn();
@@ -178,17 +178,17 @@ internal class StrategyTabs
 
         // Names and headers cross here: "_clean" is headed CLEAR and only drops the deal, while
         // "_clear" is headed STOP and closes the position; the handlers go by Name.
-        DataGridViewButtonColumn btn2 = new DataGridViewButtonColumn();
-        btn2.Name = "_clean";
-        btn2.HeaderText = ("CLEAR");
-        btn2.Width = 30;
-        table.Columns.Add(btn2);
+        DataGridViewButtonColumn clean = new DataGridViewButtonColumn();
+        clean.Name = "_clean";
+        clean.HeaderText = ("CLEAR");
+        clean.Width = 30;
+        table.Columns.Add(clean);
         
-        DataGridViewButtonColumn btn1 = new DataGridViewButtonColumn();
-        btn1.Name = "_clear";
-        btn1.HeaderText = ("STOP");
-        btn1.Width = 30;
-        table.Columns.Add(btn1);
+        DataGridViewButtonColumn clear = new DataGridViewButtonColumn();
+        clear.Name = "_clear";
+        clear.HeaderText = ("STOP");
+        clear.Width = 30;
+        table.Columns.Add(clear);
 
 
         foreach (DataGridViewColumn column in table.Columns)
@@ -211,7 +211,7 @@ internal class StrategyTabs
     {
         // An unknown code throws when reading Controls of a null tab page, and a missing grid name
         // returns null.
-        return (DataGridView)((TabControl)tabControl).TabPages[str]!.Controls[str+"_table"+prefix]!;
+        return (DataGridView)tabControl.TabPages[str]!.Controls[str+"_table"+prefix]!;
     }
 
     public static void CellClick(object? sender, DataGridViewCellEventArgs e)
