@@ -52,7 +52,6 @@ class DealsController
 
     public static bool CheckTradeTime(string str)
     {
-        bool check = true;
         string broker = StrategiesController.GetBroker(str);
         DateTime dt = DateTime.Now;
         if (broker == "moex")
@@ -73,7 +72,7 @@ class DealsController
                 TimeSpan.Compare(dt.TimeOfDay, Main.CryptoTimeEnd.TimeOfDay) == 1)
                 return false;
         }
-        return check;
+        return true;
     }
 
     public static void DrawTable(DataGridView table, List<Deals> deals, string prefix)
@@ -108,8 +107,7 @@ class DealsController
                 if (deal.enter1_ch == 1)
                 {
                     table.Rows[i].Cells["_enter"].Style.BackColor = Color.LightBlue;
-                    var font = BoldFont;
-                    table.Rows[i].Cells["_enter"].Style.Font = font;
+                    table.Rows[i].Cells["_enter"].Style.Font = BoldFont;
                     if (deal.pl < 0) table.Rows[i].Cells["_pl"].Style.BackColor = Color.Salmon;
                     else if (deal.pl < 1) table.Rows[i].Cells["_pl"].Style.BackColor = Color.LightGoldenrodYellow;
                     else if (deal.pl < 3) table.Rows[i].Cells["_pl"].Style.BackColor = Color.PaleGreen;
@@ -215,7 +213,7 @@ class DealsController
             Stocks stock = CheckStockAccess(deal.codeTS, str);
             if (stock != null && stock.check)
             {
-                double price = 0F;
+                double price = 0;
                 if (prices.ContainsKey(deal.code)) price = prices[deal.code];
                 else
                 {
@@ -246,7 +244,7 @@ class DealsController
     public static async Task<double> GetPrice(string secCode, string str)
     {
         string broker = StrategiesController.GetBroker(str);
-        decimal price = new();
+        decimal price = 0;
         if (broker == "moex")
         {
             if (Main.quik != null) price = Main.quik.Price(secCode);

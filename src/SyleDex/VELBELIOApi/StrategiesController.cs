@@ -54,12 +54,9 @@ class StrategiesController
 
     public static string GetBroker(string str)
     {
-        string broker;
         // The code must be in the list, because an unknown code makes Find yield null and reading
         // broker then throws.
         Strategies myStr = strategies.Find(x => x.code == str)!;
-        broker = myStr.broker;
-
-        return broker;
+        return myStr.broker;
     }
 }

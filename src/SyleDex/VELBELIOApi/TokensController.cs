@@ -18,8 +18,8 @@ class TokensController
         {
             var res = client.DownloadString(Main.SignalsUrl + $"/tokens/user/{Main.TelegramId}");
             Tokens tks = JsonConvert.DeserializeObject<Tokens>(res)!;
-            Tokens = tks.count!;
-            Price = tks.price!;
+            Tokens = tks.count;
+            Price = tks.price;
 
             Main.ShowTokenBalance();
         }
