@@ -176,8 +176,7 @@ namespace SyleDex
                     posForm = new PositionForm("Binance");
                     posForm.PosForm.Show();
                 }
-                var posores = await binanceClient.UsdFuturesApi.CommonFuturesClient.GetPositionsAsync();
-                var orders = posores;
+                var orders = await binanceClient.UsdFuturesApi.CommonFuturesClient.GetPositionsAsync();
                 if (orders.Data != null && posForm.PosGrid != null)
                 {
                     try

@@ -85,12 +85,9 @@ namespace SyleDex
             {
                 clientCode = Terminal.Class.GetClientCode().Result;
                 Tool tool = SetTool("SBER");
-                List<QuikSharp.DataStructures.MoneyLimit> ml = new List<QuikSharp.DataStructures.MoneyLimit>
-                {
-                    Terminal.Trading.GetMoney(clientCode, tool.FirmID, "EQTV", "SUR").Result
-                };
+                MoneyLimit ml = Terminal.Trading.GetMoney(clientCode, tool.FirmID, "EQTV", "SUR").Result;
 
-                balance = (ml != null && ml[0] != null) ? ml[0].MoneyLimitAvailable : 0;
+                balance = ml != null ? ml.MoneyLimitAvailable : 0;
             }
             catch
             {
@@ -98,8 +95,7 @@ namespace SyleDex
             }
             try
             {
-                List<QuikSharp.DataStructures.FuturesLimits> fl = new List<QuikSharp.DataStructures.FuturesLimits>(
-                    Terminal.Trading.GetFuturesClientLimits().Result);
+                List<FuturesLimits> fl = Terminal.Trading.GetFuturesClientLimits().Result;
                 balance += (fl != null && fl[0] != null) ? fl[0].CbpLimit : 0d;
             } 
             catch
@@ -154,7 +150,7 @@ namespace SyleDex
                              ExecutionCondition.PUT_IN_QUEUE, client).ConfigureAwait(false)).OrderNum > 0)
                          {
                              deal.start_size = size;
-                             deal.current_size = (double)Convert.ToDecimal(size);
+                             deal.current_size = size;
 
                              deal.entered = true;
                              deal.my_enter = (double)tool.LastPrice;
@@ -441,8 +437,8 @@ namespace SyleDex
                         if (d != null)
                         {
                             if (!positions.ContainsKey(deal.code)) positions[deal.code] = 0;
-                            var k = deal.type == "short" ? -1 : 1;
-                            positions[deal.code] += k * deal.current_size;
+                            var scale = deal.type == "short" ? -1 : 1;
+                            positions[deal.code] += scale * deal.current_size;
                         }
                     }                 
                 }
