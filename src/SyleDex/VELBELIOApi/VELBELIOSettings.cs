@@ -34,12 +34,12 @@ namespace SyleDex.VELBELIOApi
                 }
             }
 
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\settings.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\settings.velbelio"))
             {
                 try
                 {
-                    var tradingSettings = JsonConvert.DeserializeObject<TradingSettings>(sw.ReadToEnd());
-                    sw.Close();
+                    var tradingSettings = JsonConvert.DeserializeObject<TradingSettings>(reader.ReadToEnd());
+                    reader.Close();
                     if (tradingSettings != null)
                     {
                         double.TryParse(tradingSettings.MoexVolume, out Main.MoexVolumeDeal);
@@ -76,19 +76,19 @@ namespace SyleDex.VELBELIOApi
             }
 
             MoexListCheck = DealsController.GetStocks("stock");
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\moexlist.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\moexlist.velbelio"))
             {
                 try
                 {
-                    var MoexListFile = JsonConvert.DeserializeObject<List<Stocks>>(sw.ReadToEnd());
-                    sw.Close();
+                    var MoexListFile = JsonConvert.DeserializeObject<List<Stocks>>(reader.ReadToEnd());
+                    reader.Close();
                     if (MoexListFile != null)
                     {
                         for (int i = 0; i < MoexListCheck.Count; i++)
                         {
-                            Stocks sw2 = MoexListFile.Find(x => x.codeTS == MoexListCheck[i].codeTS);
-                            MoexListCheck[i].check = sw2 == null ? false : sw2.check;
-                            MoexListCheck[i].lvg = sw2 == null ? 100 : sw2.lvg > 0 ? (sw2.lvg > 300 ? 300 : sw2.lvg) : 100;
+                            Stocks saved = MoexListFile.Find(x => x.codeTS == MoexListCheck[i].codeTS);
+                            MoexListCheck[i].check = saved == null ? false : saved.check;
+                            MoexListCheck[i].lvg = saved == null ? 100 : saved.lvg > 0 ? (saved.lvg > 300 ? 300 : saved.lvg) : 100;
                         }
                     }
                 }
@@ -106,19 +106,19 @@ namespace SyleDex.VELBELIOApi
             }
 
             FuturesListCheck = DealsController.GetStocks("futures");
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\futureslist.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\futureslist.velbelio"))
             {
                 try
                 {
-                    var FuturesListFile = JsonConvert.DeserializeObject<List<Stocks>>(sw.ReadToEnd());
-                    sw.Close();
+                    var FuturesListFile = JsonConvert.DeserializeObject<List<Stocks>>(reader.ReadToEnd());
+                    reader.Close();
                     if (FuturesListFile != null)
                     {
                         for (int i = 0; i < FuturesListCheck.Count; i++)
                         {
-                            Stocks sw2 = FuturesListFile.Find(x => x.codeTS == FuturesListCheck[i].codeTS);
-                            FuturesListCheck[i].check = sw2 == null ? false : sw2.check;
-                            FuturesListCheck[i].lvg = sw2 == null ? 100 : sw2.lvg > 0 ? (sw2.lvg > 300 ? 300 : sw2.lvg) : 100;
+                            Stocks saved = FuturesListFile.Find(x => x.codeTS == FuturesListCheck[i].codeTS);
+                            FuturesListCheck[i].check = saved == null ? false : saved.check;
+                            FuturesListCheck[i].lvg = saved == null ? 100 : saved.lvg > 0 ? (saved.lvg > 300 ? 300 : saved.lvg) : 100;
                         }
                     }
                 }
@@ -136,19 +136,19 @@ namespace SyleDex.VELBELIOApi
             }
 
             CryptoListCheck = DealsController.GetStocks("crypto");
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\cryptolist.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\cryptolist.velbelio"))
             {
                 try
                 {
-                    var CryptoListFile = JsonConvert.DeserializeObject<List<Stocks>>(sw.ReadToEnd());
-                    sw.Close();
+                    var CryptoListFile = JsonConvert.DeserializeObject<List<Stocks>>(reader.ReadToEnd());
+                    reader.Close();
                     if (CryptoListFile != null)
                     {
                         for (int i = 0; i < CryptoListCheck.Count; i++)
                         {
-                            Stocks sw2 = CryptoListFile.Find(x => x.codeTS == CryptoListCheck[i].codeTS);
-                            CryptoListCheck[i].check = sw2 == null ? false : sw2.check;
-                            CryptoListCheck[i].lvg = sw2 == null ? 100 : sw2.lvg > 0 ? (sw2.lvg > 300 ? 300 : sw2.lvg) : 100;
+                            Stocks saved = CryptoListFile.Find(x => x.codeTS == CryptoListCheck[i].codeTS);
+                            CryptoListCheck[i].check = saved == null ? false : saved.check;
+                            CryptoListCheck[i].lvg = saved == null ? 100 : saved.lvg > 0 ? (saved.lvg > 300 ? 300 : saved.lvg) : 100;
                         }
                     }
                 }
@@ -168,12 +168,12 @@ namespace SyleDex.VELBELIOApi
                 }
             }
 
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\quik.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\quik.velbelio"))
             {
                 try
                 {
-                    var quikSettings = JsonConvert.DeserializeObject<QuikSettings>(sw.ReadToEnd());
-                    sw.Close();
+                    var quikSettings = JsonConvert.DeserializeObject<QuikSettings>(reader.ReadToEnd());
+                    reader.Close();
                     if (quikSettings != null)
                     {
                         Main.QuikMoexKey = quikSettings.MoexKey;
@@ -198,12 +198,12 @@ namespace SyleDex.VELBELIOApi
                 }
             }
 
-            using (StreamReader sw = new StreamReader(SettingsPath + "\\binance.velbelio"))
+            using (StreamReader reader = new StreamReader(SettingsPath + "\\binance.velbelio"))
             {
                 try
                 {
-                    var binanceSettings = JsonConvert.DeserializeObject<BinanceSettings>(sw.ReadToEnd());
-                    sw.Close();
+                    var binanceSettings = JsonConvert.DeserializeObject<BinanceSettings>(reader.ReadToEnd());
+                    reader.Close();
                     if (binanceSettings != null)
                     {
                         Main.BinancePublicKey = binanceSettings.PublicKey;
@@ -227,19 +227,19 @@ namespace SyleDex.VELBELIOApi
             settingsForm.SetBounds(10, 10, 800, 500);
             settingsForm.Icon = new Icon(SystemIcons.Hand, 40, 40);
 
-            Label portMoxLabel = new Label();
-            portMoxLabel.Text = "Volume MOEX, rub";
-            portMoxLabel.Top = 10;
-            portMoxLabel.Left = 10;
-            portMoxLabel.Width = 200;
+            Label portMoexLabel = new Label();
+            portMoexLabel.Text = "Volume MOEX, rub";
+            portMoexLabel.Top = 10;
+            portMoexLabel.Left = 10;
+            portMoexLabel.Width = 200;
 
-            TextBox portMoxValue = new TextBox();
-            portMoxValue.Top = 10;
-            portMoxValue.Left = 250;
-            portMoxValue.Width = 100;
-            portMoxValue.Name = "MoexVolume";
-            portMoxValue.Text = Main.MoexVolumeDeal.ToString();
-            portMoxValue.KeyPress += Main.OnlyDigits_Click;
+            TextBox portMoexValue = new TextBox();
+            portMoexValue.Top = 10;
+            portMoexValue.Left = 250;
+            portMoexValue.Width = 100;
+            portMoexValue.Name = "MoexVolume";
+            portMoexValue.Text = Main.MoexVolumeDeal.ToString();
+            portMoexValue.KeyPress += Main.OnlyDigits_Click;
 
             CheckBox enableMoex = new CheckBox();
             enableMoex.Top = 10;
@@ -401,8 +401,8 @@ namespace SyleDex.VELBELIOApi
             sendBtn.Top = 350;
             sendBtn.Left = 10;
             sendBtn.Click += new EventHandler(TradingSettingsSave_Click);
-            settingsForm.Controls.Add(portMoxLabel);//окно Trading настройки
-            settingsForm.Controls.Add(portMoxValue);
+            settingsForm.Controls.Add(portMoexLabel);//окно Trading настройки
+            settingsForm.Controls.Add(portMoexValue);
             settingsForm.Controls.Add(moexTimeStart);
             settingsForm.Controls.Add(moexTimeEnd);
             settingsForm.Controls.Add(portFuturesLabel);
@@ -608,9 +608,9 @@ namespace SyleDex.VELBELIOApi
 
         public static void QuikSettingsSave_Click(object sender, EventArgs e)
         {
-            string moesKeyValue =
+            string moexKeyValue =
                 (settingsForm.Controls["MoexKey"] as TextBox).Text;
-            string moesClientKeyValue =
+            string moexClientKeyValue =
                 (settingsForm.Controls["MoexClientKey"] as TextBox).Text;
             string futuresKeyValue =
                 (settingsForm.Controls["FuturesKey"] as TextBox).Text;
@@ -622,15 +622,15 @@ namespace SyleDex.VELBELIOApi
             using (StreamWriter sw = File.CreateText(SettingsPath + "\\quik.velbelio"))
             {
                 QuikSettings quikSettings = new QuikSettings();
-                quikSettings.MoexKey = moesKeyValue;
-                quikSettings.MoexClientKey = moesClientKeyValue;
+                quikSettings.MoexKey = moexKeyValue;
+                quikSettings.MoexClientKey = moexClientKeyValue;
                 quikSettings.FuturesKey = futuresKeyValue;
                 quikSettings.AutoConnect = autoconnect;
                 quikSettings.Lots = lots;
                 sw.WriteLine(JsonConvert.SerializeObject(quikSettings));
 
-                Main.QuikMoexKey = moesKeyValue;
-                Main.QuikMoexClientKey = moesClientKeyValue;
+                Main.QuikMoexKey = moexKeyValue;
+                Main.QuikMoexClientKey = moexClientKeyValue;
                 Main.QuikFuturesKey = futuresKeyValue;
                 Main.QuikAutoConnect = autoconnect;
                 Main.QuikLots = lots;
@@ -747,36 +747,36 @@ namespace SyleDex.VELBELIOApi
 
             FuturesListCheck = FuturesListCheck == null ? DealsController.GetStocks("futures") : FuturesListCheck;
 
-            var authorIndex = 0;
-            int k = 4;
+            var stockIndex = 0;
+            int columns = 4;
             foreach (var stock in FuturesListCheck)
             {
-                AddStockSettings(stock, authorIndex, k);
-                authorIndex++;
+                AddStockSettings(stock, stockIndex, columns);
+                stockIndex++;
             }
 
-            authorIndex += k - (authorIndex % k);
+            stockIndex += columns - (stockIndex % columns);
 
             Label StocksLabel = new Label();
             StocksLabel.Text = "Stocks:";
-            StocksLabel.Top = 50 + (int)(Math.Floor((decimal)authorIndex / k)) * 40;
+            StocksLabel.Top = 50 + (int)(Math.Floor((decimal)stockIndex / columns)) * 40;
             StocksLabel.Left = 10;
             settingsForm.Controls.Add(StocksLabel);
-            authorIndex += k;
+            stockIndex += columns;
 
             MoexListCheck = MoexListCheck == null ? DealsController.GetStocks("stock") : MoexListCheck;
 
             foreach (var stock in MoexListCheck)
             {
-                AddStockSettings(stock, authorIndex, k);
-                authorIndex++;
+                AddStockSettings(stock, stockIndex, columns);
+                stockIndex++;
             }
 
-            authorIndex += k - (authorIndex % k);
+            stockIndex += columns - (stockIndex % columns);
 
             var sendBtn = new Button();
             sendBtn.Text = "Save";
-            sendBtn.Top = 50 + (int)(Math.Floor((decimal)authorIndex / k)) * 40;
+            sendBtn.Top = 50 + (int)(Math.Floor((decimal)stockIndex / columns)) * 40;
             sendBtn.Left = 10;
             sendBtn.Width = 200;
             sendBtn.Height = 30;
@@ -833,19 +833,19 @@ namespace SyleDex.VELBELIOApi
 
             CryptoListCheck = CryptoListCheck == null ? DealsController.GetStocks("crypto") : CryptoListCheck;
 
-            var authorIndex = 0;
-            int k = 4;
+            var stockIndex = 0;
+            int columns = 4;
             foreach (var stock in CryptoListCheck)
             {
-                AddStockSettings(stock, authorIndex, k);
-                authorIndex++;
+                AddStockSettings(stock, stockIndex, columns);
+                stockIndex++;
             }
 
-            authorIndex += k - (authorIndex % k);
+            stockIndex += columns - (stockIndex % columns);
 
             var sendBtn = new Button();
             sendBtn.Text = "Save";
-            sendBtn.Top = 50 + (int)(Math.Floor((decimal)authorIndex / k)) * 40;
+            sendBtn.Top = 50 + (int)(Math.Floor((decimal)stockIndex / columns)) * 40;
             sendBtn.Left = 10;
             sendBtn.Width = 200;
             sendBtn.Height = 30;
@@ -874,24 +874,24 @@ namespace SyleDex.VELBELIOApi
             settingsForm.Close();
         }
 
-        public static void AddStockSettings(Stocks stock, int i, int c)
+        public static void AddStockSettings(Stocks stock, int i, int columns)
         {
             Label StockLabel = new Label();
             StockLabel.Text = stock.codeTS;
-            StockLabel.Top = 50 + (int)(Math.Floor((decimal)i / c)) * 40;
-            StockLabel.Left = 10 + 250 * (i % c);
+            StockLabel.Top = 50 + (int)(Math.Floor((decimal)i / columns)) * 40;
+            StockLabel.Left = 10 + 250 * (i % columns);
             StockLabel.Width = 80;
 
             CheckBox StockValue = new CheckBox();
-            StockValue.Top = 50 + (int)(Math.Floor((decimal)i / c)) * 40;
-            StockValue.Left = 100 + 250 * (i % c);
+            StockValue.Top = 50 + (int)(Math.Floor((decimal)i / columns)) * 40;
+            StockValue.Left = 100 + 250 * (i % columns);
             StockValue.Name = stock.codeTS;
             StockValue.Width = 50;
             StockValue.Checked = stock.check;
 
             TextBox lvgValue = new TextBox();
-            lvgValue.Top = 50 + (int)(Math.Floor((decimal)i / c)) * 40;
-            lvgValue.Left = 150 + 250 * (i % c);
+            lvgValue.Top = 50 + (int)(Math.Floor((decimal)i / columns)) * 40;
+            lvgValue.Left = 150 + 250 * (i % columns);
             lvgValue.Name = stock.codeTS + "_lvg";
             lvgValue.Width = 70;
             lvgValue.Text = stock.lvg.ToString();
@@ -905,13 +905,13 @@ namespace SyleDex.VELBELIOApi
 
         public static void LoadOffBots()
         {
-            using (StreamReader sw = new StreamReader(CheckPath(SettingsPath, "offbots.velbelio")))
+            using (StreamReader reader = new StreamReader(CheckPath(SettingsPath, "offbots.velbelio")))
             {
                 try
                 {
-                    var botlist = JsonConvert.DeserializeObject<List<string>>(sw.ReadToEnd());
+                    var botlist = JsonConvert.DeserializeObject<List<string>>(reader.ReadToEnd());
                     DealsController.OffBots = botlist == null ? new List<string>() : botlist;
-                    sw.Close();
+                    reader.Close();
                 }
                 catch (Exception e)
                 {
@@ -928,13 +928,13 @@ namespace SyleDex.VELBELIOApi
             }
         }
 
-        public static string CheckPath(string dir, string paths)
+        public static string CheckPath(string dir, string fileName)
         {
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }
-            string path = dir + "\\" + paths;
+            string path = dir + "\\" + fileName;
             if (!File.Exists(path))
             {
                 using (File.CreateText(path))
